@@ -12,7 +12,8 @@ namespace VirusCheck.Tests
     // Installer's stand-in on PATH, both from stubs/.
     public sealed class DownloadStandIn : IDisposable
     {
-        public readonly string Package = Path.Combine(Path.GetTempPath(), "viruscheck-" + Guid.NewGuid().ToString("N"), "antivirus", "rewrite.msi");
+        private readonly string folder = Path.Combine(Path.GetTempPath(), "viruscheck-" + Guid.NewGuid().ToString("N"));
+        public string Package => Path.Combine(folder, "antivirus", "rewrite.msi");
         private readonly Process server;
 
         public DownloadStandIn()
@@ -24,7 +25,7 @@ namespace VirusCheck.Tests
             free.Start();
             int port = ((IPEndPoint)free.LocalEndpoint).Port;
             free.Stop();
-            server = Process.Start(new ProcessStartInfo("python3", $"\"{stubs}/downloadserver.py\" {port} \"{Path.GetFullPath(Path.Combine(Package, "../.."))}\"") { UseShellExecute = false });
+            server = Process.Start(new ProcessStartInfo("python3", $"\"{stubs}/downloadserver.py\" {port} \"{folder}\"") { UseShellExecute = false });
             Environment.SetEnvironmentVariable("http_proxy", "http://127.0.0.1:" + port);
             for (int tries = 1; ; tries++)
             {

@@ -14,7 +14,7 @@ namespace VirusCheck
     {
         /// <summary>
         /// Any exception outside the two service blocks ends the remaining steps and is logged in
-        /// full.
+        /// full; once the stop block has run, the start block runs all the same.
         /// </summary>
         public static void FixIisDllsVirus()
         {
@@ -82,56 +82,62 @@ namespace VirusCheck
                     Form1.WriteLog("Error: " + ex.Message);
                 }
 
-                string[] inetsrvPaths = { @"C:\Windows\System32\inetsrv", @"C:\Windows\SysWOW64\inetsrv" };
-                foreach (string inetsrvPath in inetsrvPaths)
-                {
-                    string custerr = Path.Combine(inetsrvPath, "custerr.dll");
-                    // A folder without custerr.dll is skipped, since there is no clean library
-                    // there to copy from.
-                    if (!File.Exists(custerr)) continue;
-                    string[] names = { "iis64.dll", "iis32.dll", "iissocks.dll" };
-                    foreach (string name in names)
-                    {
-                        string target = Path.Combine(inetsrvPath, name);
-                        // Overwrites each infected library with the clean custerr.dll from the
-                        // same folder, only where the target already exists, so no new file
-                        // appears in either folder.
-                        if (File.Exists(target)) File.Copy(custerr, target, true);
-                    }
-                }
-                string[] configPaths = {
-    @"C:\Windows\System32\inetsrv\Config\applicationHost.config",
-    @"C:\Windows\SysWOW64\inetsrv\Config\applicationHost.config"
-};
-
-                foreach (string configPath in configPaths)
-                {
-                    if (!File.Exists(configPath)) continue;
-                    XDocument xml = XDocument.Load(configPath);
-                    XElement globalModules = xml.Descendants("system.webServer")
-                                                .Elements("globalModules")
-                                                .FirstOrDefault();
-                    if (globalModules == null) continue;
-                    // This pass removes only iis64 and iis32 from globalModules, acting as a
-                    // direct-file cleanup of anything the API pass left behind.
-                    globalModules.Elements("add")
-                                 .Where(x => (string)x.Attribute("name") == "iis64" || (string)x.Attribute("name") == "iis32")
-                                 .Remove();
-                    xml.Save(configPath);
-                }
                 try
                 {
-                    using (ServiceController service = new ServiceController(serviceName))
+                    string[] inetsrvPaths = { @"C:\Windows\System32\inetsrv", @"C:\Windows\SysWOW64\inetsrv" };
+                    foreach (string inetsrvPath in inetsrvPaths)
                     {
-                        Form1.WriteLog("Starting service...");
-                        // Start is not awaited, so the method returns while the service may still
-                        // be starting.
-                        service.Start();
+                        string custerr = Path.Combine(inetsrvPath, "custerr.dll");
+                        // A folder without custerr.dll is skipped, since there is no clean library
+                        // there to copy from.
+                        if (!File.Exists(custerr)) continue;
+                        string[] names = { "iis64.dll", "iis32.dll", "iissocks.dll" };
+                        foreach (string name in names)
+                        {
+                            string target = Path.Combine(inetsrvPath, name);
+                            // Overwrites each infected library with the clean custerr.dll from the
+                            // same folder, only where the target already exists, so no new file
+                            // appears in either folder.
+                            if (File.Exists(target)) File.Copy(custerr, target, true);
+                        }
+                    }
+                    string[] configPaths = {
+        @"C:\Windows\System32\inetsrv\Config\applicationHost.config",
+        @"C:\Windows\SysWOW64\inetsrv\Config\applicationHost.config"
+    };
+
+                    foreach (string configPath in configPaths)
+                    {
+                        if (!File.Exists(configPath)) continue;
+                        XDocument xml = XDocument.Load(configPath);
+                        XElement globalModules = xml.Descendants("system.webServer")
+                                                    .Elements("globalModules")
+                                                    .FirstOrDefault();
+                        if (globalModules == null) continue;
+                        // This pass removes only iis64 and iis32 from globalModules, acting as a
+                        // direct-file cleanup of anything the API pass left behind.
+                        globalModules.Elements("add")
+                                     .Where(x => (string)x.Attribute("name") == "iis64" || (string)x.Attribute("name") == "iis32")
+                                     .Remove();
+                        xml.Save(configPath);
                     }
                 }
-                catch (Exception ex)
+                finally
                 {
-                    Form1.WriteLog("Error: " + ex.Message);
+                    try
+                    {
+                        using (ServiceController service = new ServiceController(serviceName))
+                        {
+                            Form1.WriteLog("Starting service...");
+                            // Start is not awaited, so the method returns while the service may still
+                            // be starting.
+                            service.Start();
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        Form1.WriteLog("Error: " + ex.Message);
+                    }
                 }
             }
             catch (Exception ex)

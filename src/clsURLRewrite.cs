@@ -98,13 +98,13 @@ namespace VirusCheck
             try
             {
                 var (hive, sub) = SplitRoot(path);
-                var baseKey = RegistryKey.OpenBaseKey(hive, RegistryView.Registry64);
-                var key = baseKey.OpenSubKey(sub);
-                if (key != null) return true;
+                using (var baseKey = RegistryKey.OpenBaseKey(hive, RegistryView.Registry64))
+                using (var key = baseKey.OpenSubKey(sub))
+                    if (key != null) return true;
 
-                var baseKey32 = RegistryKey.OpenBaseKey(hive, RegistryView.Registry32);
-                var key32 = baseKey32.OpenSubKey(sub);
-                return key32 != null;
+                using (var baseKey32 = RegistryKey.OpenBaseKey(hive, RegistryView.Registry32))
+                using (var key32 = baseKey32.OpenSubKey(sub))
+                    return key32 != null;
             }
             catch { return false; }
         }
@@ -127,7 +127,7 @@ namespace VirusCheck
                 Form1.WriteLog("file location : " + zipFilePath);
                 using (HttpClient client = new HttpClient())
                 {
-                    using (HttpResponseMessage response = await client.GetAsync(url))
+                    using (HttpResponseMessage response = (await client.GetAsync(url)).EnsureSuccessStatusCode())
                     using (Stream streamToReadFrom = await response.Content.ReadAsStreamAsync())
                     using (FileStream fileStream = new FileStream(zipFilePath, FileMode.Create))
                     {
@@ -170,18 +170,20 @@ namespace VirusCheck
                 CreateNoWindow = true
             };
 
-            var proc = Process.Start(psi);
-            proc.WaitForExit();
+            using (var proc = Process.Start(psi))
+            {
+                proc.WaitForExit();
 
-            // 0 = success, 3010 = success but reboot required
-            if (proc.ExitCode == 0 || proc.ExitCode == 3010)
-            {
-                Form1.WriteLog($"msiexec exit code: {proc.ExitCode} {(proc.ExitCode == 3010 ? "(reboot required)" : "")}");
-                Form1.WriteLog($"Log: {logPath}");
-            }
-            else
-            {
-                throw new InvalidOperationException($"msiexec failed with exit code {proc.ExitCode}. See log: {logPath}");
+                // 0 = success, 3010 = success but reboot required
+                if (proc.ExitCode == 0 || proc.ExitCode == 3010)
+                {
+                    Form1.WriteLog($"msiexec exit code: {proc.ExitCode} {(proc.ExitCode == 3010 ? "(reboot required)" : "")}");
+                    Form1.WriteLog($"Log: {logPath}");
+                }
+                else
+                {
+                    throw new InvalidOperationException($"msiexec failed with exit code {proc.ExitCode}. See log: {logPath}");
+                }
             }
         }
 
@@ -340,55 +342,57 @@ namespace VirusCheck
 
         public static void addTelerikRule()
         {
-            ServerManager sm = new ServerManager();
-            Configuration appHost = sm.GetApplicationHostConfiguration();
-
-            var globalModules = appHost.GetSection("system.webServer/globalModules").GetCollection();
-            bool hasRewriteModule = globalModules.Any(m => string.Equals((string)m["name"], "RewriteModule", StringComparison.OrdinalIgnoreCase));
-
-            if (!hasRewriteModule)
+            using (ServerManager sm = new ServerManager())
             {
-                Form1.WriteLog("IIS URL Rewrite is not installed/registered (RewriteModule missing). Install it first, then re-run.");
-                return;
-            }
+                Configuration appHost = sm.GetApplicationHostConfiguration();
 
-            int updated = 0, errors = 0;
+                var globalModules = appHost.GetSection("system.webServer/globalModules").GetCollection();
+                bool hasRewriteModule = globalModules.Any(m => string.Equals((string)m["name"], "RewriteModule", StringComparison.OrdinalIgnoreCase));
 
-            foreach (Site site in sm.Sites)
-            {
-                try
+                if (!hasRewriteModule)
                 {
-                    // Root app at "/" -> physical path
-                    Application rootApp = site.Applications["/"];
-                    VirtualDirectory rootVdir = rootApp?.VirtualDirectories["/"];
-                    string physicalPath = rootVdir?.PhysicalPath;
-
-                    if (string.IsNullOrWhiteSpace(physicalPath))
-                    {
-                        Form1.WriteLog($"{Timestamp()}: Site '{site.Name}': no physical path. Skipping.");
-                        continue;
-                    }
-
-                    physicalPath = Environment.ExpandEnvironmentVariables(physicalPath);
-                    if (!Directory.Exists(physicalPath))
-                    {
-                        Form1.WriteLog($"{Timestamp()}: Site '{site.Name}': path '{physicalPath}' not found. Skipping.");
-                        continue;
-                    }
-
-                    string webConfigPath = Path.Combine(physicalPath, "web.config");
-
-                    EnsureRewriteRuleInWebConfig(site.Name, webConfigPath);
-                    updated++;
+                    Form1.WriteLog("IIS URL Rewrite is not installed/registered (RewriteModule missing). Install it first, then re-run.");
+                    return;
                 }
-                catch (Exception exSite)
+
+                int updated = 0, errors = 0;
+
+                foreach (Site site in sm.Sites)
                 {
-                    Form1.WriteLog($"{Timestamp()}: Site '{site.Name}': ERROR {exSite.Message}");
-                    errors++;
-                }
-            }
+                    try
+                    {
+                        // Root app at "/" -> physical path
+                        Application rootApp = site.Applications["/"];
+                        VirtualDirectory rootVdir = rootApp?.VirtualDirectories["/"];
+                        string physicalPath = rootVdir?.PhysicalPath;
 
-            Form1.WriteLog($"Done. Updated {updated} site(s). Errors: {errors}.");
+                        if (string.IsNullOrWhiteSpace(physicalPath))
+                        {
+                            Form1.WriteLog($"{Timestamp()}: Site '{site.Name}': no physical path. Skipping.");
+                            continue;
+                        }
+
+                        physicalPath = Environment.ExpandEnvironmentVariables(physicalPath);
+                        if (!Directory.Exists(physicalPath))
+                        {
+                            Form1.WriteLog($"{Timestamp()}: Site '{site.Name}': path '{physicalPath}' not found. Skipping.");
+                            continue;
+                        }
+
+                        string webConfigPath = Path.Combine(physicalPath, "web.config");
+
+                        EnsureRewriteRuleInWebConfig(site.Name, webConfigPath);
+                        updated++;
+                    }
+                    catch (Exception exSite)
+                    {
+                        Form1.WriteLog($"{Timestamp()}: Site '{site.Name}': ERROR {exSite.Message}");
+                        errors++;
+                    }
+                }
+
+                Form1.WriteLog($"Done. Updated {updated} site(s). Errors: {errors}.");
+            }
         }
 
         private static void EnsureRewriteRuleInWebConfig(string siteName, string webConfigPath)
@@ -434,6 +438,11 @@ namespace VirusCheck
             }
 
             XElement rules = rewrite.Element("rules");
+            if (rules == null)
+            {
+                rules = new XElement("rules");
+                rewrite.Add(rules);
+            }
 
             // Remove existing rule with same name
             XElement existing = rules.Elements("rule")

@@ -41,6 +41,21 @@ namespace VirusCheck.Tests
         }
 
         [Fact]
+        public void TheServiceIsStartedAgainWhenALibraryCannotBeOverwritten()
+        {
+            LayOutInfectedServer();
+            using (Form1 form = new Form1())
+            using (File.Open(Path.Combine(Inetsrv, "iis64.dll"), FileMode.Open, FileAccess.Read, FileShare.None))
+            {
+                form.Show();
+
+                clsIISremoveVirus.FixIisDllsVirus();
+
+                Assert.Contains("Starting service...", form.Controls.OfType<TextBox>().Single().Text);
+            }
+        }
+
+        [Fact]
         public void TheWindowsButtonRunsTheJobAndShowsItsLog()
         {
             LayOutInfectedServer();

@@ -15,15 +15,18 @@ namespace VirusCheck.Tests
         {
             string root = Server.NewWorkingFolder();
             Server.WriteAppHost("<add name=\"RewriteModule\" />",
-                                sites: Site("Old", root + "/old") + Site("New", root + "/new") + Site("Gone", root + "/gone"));
+                                sites: Site("Old", root + "/old") + Site("New", root + "/new") + Site("Gone", root + "/gone") +
+                                       Site("Outbound", root + "/outbound"));
             Directory.CreateDirectory("old");
             Directory.CreateDirectory("new");
+            Directory.CreateDirectory("outbound");
+            File.WriteAllText("outbound/web.config", "<configuration><system.webServer><rewrite><outboundRules /></rewrite></system.webServer></configuration>");
             File.WriteAllText("old/web.config", "<configuration><system.webServer><rewrite><rules><rule name=\"Other\" />" +
                 "<rule name=\"TelerikRequestBlockingRule1\"><match url=\"old\" /></rule></rules></rewrite></system.webServer></configuration>");
 
             clsURLRewrite.addTelerikRule();
 
-            foreach (string site in new[] { "old", "new" })
+            foreach (string site in new[] { "old", "new", "outbound" })
             {
                 XElement rule = XDocument.Load(site + "/web.config").Descendants("rule")
                                          .Single(r => (string)r.Attribute("name") == "TelerikRequestBlockingRule1");

@@ -122,21 +122,21 @@ namespace VirusCheck
             {
                 Form1.WriteLog("Downloading: " + url);
 
-                string zipFilePath = Path.Combine(
-                    Environment.GetFolderPath(Environment.SpecialFolder.CommonDesktopDirectory),"urlrewrite.msi");;
-                Form1.WriteLog("file location : " + zipFilePath);
+                string msiFilePath = Path.Combine(
+                    Environment.GetFolderPath(Environment.SpecialFolder.CommonDesktopDirectory),"urlrewrite.msi");
+                Form1.WriteLog("file location : " + msiFilePath);
                 using (HttpClient client = new HttpClient())
                 {
                     using (HttpResponseMessage response = (await client.GetAsync(url)).EnsureSuccessStatusCode())
                     using (Stream streamToReadFrom = await response.Content.ReadAsStreamAsync())
-                    using (FileStream fileStream = new FileStream(zipFilePath, FileMode.Create))
+                    using (FileStream fileStream = new FileStream(msiFilePath, FileMode.Create))
                     {
                         await streamToReadFrom.CopyToAsync(fileStream);
                     }
                 }
 
-                Form1.WriteLog("Saved to: " + zipFilePath);
-                return zipFilePath;
+                Form1.WriteLog("Saved to: " + msiFilePath);
+                return msiFilePath;
 
             }
             catch (Exception ex)

@@ -26,9 +26,8 @@ namespace VirusCheck
                     ConfigurationSection globalModulesSection = config.GetSection("system.webServer/globalModules");
                     var coll = globalModulesSection.GetCollection();
                     string[] namesToRemove = { "iis32", "iis64", "UriSocksModule", "HttpCgiModule", "HttpFastCgiModule" };
-                    for (int i = 0; i < namesToRemove.Length; i++)
+                    foreach (string name in namesToRemove)
                     {
-                        string name = namesToRemove[i];
                         ConfigurationElement element = coll.FirstOrDefault(x => (string)x["name"] == name);
                         if (element != null) coll.Remove(element);
                     }
@@ -45,9 +44,8 @@ namespace VirusCheck
                     ConfigurationSection modulesSection = config.GetSection("system.webServer/modules");
                     var coll = modulesSection.GetCollection();
                     string[] namesToRemove = { "iis32", "iis64", "UriSocksModule", "HttpCgiModule", "HttpFastCgiModule" };
-                    for (int i = 0; i < namesToRemove.Length; i++)
+                    foreach (string name in namesToRemove)
                     {
-                        string name = namesToRemove[i];
                         ConfigurationElement element = coll.FirstOrDefault(x => (string)x["name"] == name);
                         if (element != null) coll.Remove(element);
                     }

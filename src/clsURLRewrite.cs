@@ -469,7 +469,7 @@ namespace VirusCheck
 
         private static XElement BuildRuleElement()
         {
-            var rule = new XElement("rule",
+            return new XElement("rule",
                 new XAttribute("name", RuleName),
                 new XAttribute("patternSyntax", "Wildcard"),
                 new XAttribute("stopProcessing", "true"),
@@ -487,7 +487,6 @@ namespace VirusCheck
                     new XAttribute("statusDescription", StatusDescription)
                 )
             );
-            return rule;
         }
 
         private static string Timestamp() => DateTime.Now.ToString("dd-MM-yyyy h:mm:ss tt");
